@@ -1,0 +1,3 @@
+namespace ProductiveInbox.Core.Tests;
+
+public sealed record User(int Id);
