@@ -169,8 +169,9 @@ namespace ProductiveInbox.Core.Caching
                 return;
             }
 
-            // Only string keys are tracked, so any other key is ignored.
-            if (key is string stringKey && !string.IsNullOrEmpty(stringKey))
+            // Only string keys are tracked, so any other key is ignored. The callback runs later on
+            // the thread pool, so a key that was set again meanwhile is live and keeps its tracking.
+            if (key is string stringKey && !string.IsNullOrEmpty(stringKey) && !_cache.TryGetValue(stringKey, out _))
             {
                 Untrack(stringKey);
             }

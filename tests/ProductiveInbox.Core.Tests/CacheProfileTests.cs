@@ -36,7 +36,7 @@ public class CacheProfileTests
     }
 
     [Fact]
-    public async Task Entries_expire_by_their_profile_and_by_the_duration_given()
+    public async Task Entries_expire_by_their_profile_and_duration_and_stay_tracked_after_a_reload()
     {
         using var provider = TestHost.Build(o => o.AddProfile("Blink", TimeSpan.FromSeconds(1)));
         var cache = provider.Cache();
@@ -46,8 +46,14 @@ public class CacheProfileTests
         await cache.GetResultFromCache("absolute", _ => Task.FromResult(2), cacheDuration: TimeSpan.FromSeconds(1));
         await cache.GetResultFromCache("sliding", _ => Task.FromResult(3), slidingExpirationDuration: TimeSpan.FromSeconds(1));
         await cache.GetOrCreateAsync("kept", _ => Task.FromResult(4), profiles.Resolve(CacheProfiles.Long));
+        // Emptied and loaded again: the first entry's late eviction callback must not untrack the second.
+        await cache.GetOrCreateAsync("reloaded", _ => Task.FromResult(5), profiles.Resolve(CacheProfiles.Long).WithTags("t"));
+        cache.EmptyByTag("t");
+        await cache.GetOrCreateAsync("reloaded", _ => Task.FromResult(6), profiles.Resolve(CacheProfiles.Long).WithTags("t"));
         await Task.Delay(TimeSpan.FromSeconds(3));
 
-        Assert.Equal(new[] { "kept" }, new[] { "profiled", "absolute", "sliding", "kept" }.Where(k => cache.TryGet<int>(k, out _)));
+        Assert.Equal(new[] { "kept", "reloaded" }, new[] { "profiled", "absolute", "sliding", "kept", "reloaded" }.Where(k => cache.TryGet<int>(k, out _)));
+        cache.EmptyByTag("t");
+        Assert.False(cache.TryGet<int>("reloaded", out _));
     }
 }
