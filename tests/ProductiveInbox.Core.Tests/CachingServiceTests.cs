@@ -146,10 +146,10 @@ public class CachingServiceTests
 
         await cache.GetOrCreateAsync("a", _ => Task.FromResult(1), new CacheEntryOptions { Size = 2 });
         await cache.GetResultFromCache("b", _ => Task.FromResult(2), recordLimit: 1);
-        await cache.GetResultFromCache("c", _ => Task.FromResult(3), recordLimit: 1);
+        Assert.True(cache.TryGet<int>("a", out _) && cache.TryGet<int>("b", out _));
 
-        Assert.True(cache.TryGet<int>("a", out _));
-        Assert.True(cache.TryGet<int>("b", out _));
+        // Refused past the limit; the compaction this starts runs in the background.
+        await cache.GetResultFromCache("c", _ => Task.FromResult(3), recordLimit: 1);
         Assert.False(cache.TryGet<int>("c", out _));
     }
 
