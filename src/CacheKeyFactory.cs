@@ -21,9 +21,9 @@ public static class CacheKeyFactory
                 continue;
             }
 
-            // Primitives, strings and Guids go in as their own ToString, which follows the current
-            // culture for floating-point values.
-            if (value.GetType().IsPrimitive || value is string || value is Guid)
+            // Primitives, enums, decimals, strings and Guids go in as their own ToString, which
+            // follows the current culture for floating-point and decimal values.
+            if (value.GetType().IsPrimitive || value is string || value is Guid || value is Enum || value is decimal)
             {
                 parts.Add(value.ToString()!);
                 continue;

@@ -200,6 +200,11 @@ public class CachingService : ICachingService
         return options.CacheEmptyCollections || !IsEmptyCollection(result);
     }
 
+    // Types such as HashSet<T> implement only the generic collection interfaces, so their Count
+    // is read through those.
     private static bool IsEmptyCollection(object result) =>
-        result is not string && result is ICollection { Count: 0 };
+        result is not string && (result is ICollection { Count: 0 } || result.GetType().GetInterfaces().Any(i =>
+            i.IsGenericType
+            && (i.GetGenericTypeDefinition() == typeof(ICollection<>) || i.GetGenericTypeDefinition() == typeof(IReadOnlyCollection<>))
+            && i.GetProperty("Count")!.GetValue(result) is 0));
 }

@@ -7,9 +7,9 @@ namespace ProductiveInbox.Core.Caching;
 public static class EntityCacheKeys<TEntity>
 {
     /// <summary>
-    /// Uses the short type name, so same-named types in different namespaces share keys and tags.
+    /// Uses the full type name, so same-named types in different namespaces keep their own keys and tags.
     /// </summary>
-    private static readonly string TypeName = typeof(TEntity).Name;
+    private static readonly string TypeName = typeof(TEntity).FullName ?? typeof(TEntity).Name;
 
     public static string EntityTag => TypeName;
 

@@ -58,8 +58,11 @@ namespace ProductiveInbox.Core.Caching
 
             _cache.Set(key, value, entryOptions);
             // Tracked after storing. Overwriting a key raises a Replaced eviction, which is
-            // ignored, so tracking survives.
-            Track(key, options.Tags);
+            // ignored, so tracking survives. The lock is shared with the eviction callback.
+            lock (_keys)
+            {
+                Track(key, options.Tags);
+            }
         }
 
         public void Remove(string key)
@@ -112,6 +115,9 @@ namespace ProductiveInbox.Core.Caching
 
         private void Track(string key, IReadOnlyCollection<string> tags)
         {
+            // A key set again drops its old tags first, so removing by an old tag leaves the new entry.
+            Untrack(key);
+
             // Every key is tracked, tagged or not, so predicate and clear removals can find it.
             _keys[key] = 0;
 
@@ -171,9 +177,16 @@ namespace ProductiveInbox.Core.Caching
 
             // Only string keys are tracked, so any other key is ignored. The callback runs later on
             // the thread pool, so a key that was set again meanwhile is live and keeps its tracking.
-            if (key is string stringKey && !string.IsNullOrEmpty(stringKey) && !_cache.TryGetValue(stringKey, out _))
+            // Set tracks under the same lock, so it cannot land between the check and the Untrack.
+            if (key is string stringKey && !string.IsNullOrEmpty(stringKey))
             {
-                Untrack(stringKey);
+                lock (_keys)
+                {
+                    if (!_cache.TryGetValue(stringKey, out _))
+                    {
+                        Untrack(stringKey);
+                    }
+                }
             }
         }
 

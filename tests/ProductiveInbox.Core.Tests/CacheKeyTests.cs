@@ -26,6 +26,7 @@ public class CacheKeyTests
         Assert.Equal("mail:7:null:inbox:Account=a1:Take=5", key);
         Assert.Equal(key, CacheKeyFactory.CreateKey("mail", 7, null, new Query { Take = 5, Folder = "inbox", Account = "a1", Trace = "y" }));
         Assert.Equal("A=1:B=2", CacheKeyFactory.CreateKey(new { B = 2, A = 1 }));
+        Assert.Equal("Monday:2", CacheKeyFactory.CreateKey(DayOfWeek.Monday, 2m));
     }
 
     [Fact]
@@ -43,9 +44,9 @@ public class CacheKeyTests
             Assert.Equal(CacheKeyNormalizer.CreateHash(new[] { 1, 2 }), CacheKeyNormalizer.CreateHash(new[] { new User(1), new User(2) }));
             Assert.NotEqual(CacheKeyNormalizer.CreateHash(new[] { 1, 2 }), CacheKeyNormalizer.CreateHash(new[] { 2, 1 }));
             Assert.NotEqual(CacheKeyNormalizer.CreateHash(new[] { "ab", "c" }), CacheKeyNormalizer.CreateHash(new[] { "a", "bc" }));
-            Assert.Equal("entity:User:1.5", EntityCacheKeys<User>.ById(1.5));
-            Assert.Equal("User:4", EntityCacheKeys<User>.IdTag(new User(4)));
-            Assert.Equal("entity:User:all", EntityCacheKeys<User>.All());
+            Assert.Equal("entity:ProductiveInbox.Core.Tests.User:1.5", EntityCacheKeys<User>.ById(1.5));
+            Assert.Equal("ProductiveInbox.Core.Tests.User:4", EntityCacheKeys<User>.IdTag(new User(4)));
+            Assert.Equal("entity:ProductiveInbox.Core.Tests.User:all", EntityCacheKeys<User>.All());
         }
         finally
         {
