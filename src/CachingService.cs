@@ -201,9 +201,9 @@ public class CachingService : ICachingService
     }
 
     // Types such as HashSet<T> implement only the generic collection interfaces, so their Count
-    // is read through those.
+    // is read through those; other results skip the lookup.
     private static bool IsEmptyCollection(object result) =>
-        result is not string && (result is ICollection { Count: 0 } || result.GetType().GetInterfaces().Any(i =>
+        result is not string && (result is ICollection collection ? collection.Count == 0 : result is IEnumerable && result.GetType().GetInterfaces().Any(i =>
             i.IsGenericType
             && (i.GetGenericTypeDefinition() == typeof(ICollection<>) || i.GetGenericTypeDefinition() == typeof(IReadOnlyCollection<>))
             && i.GetProperty("Count")!.GetValue(result) is 0));
