@@ -1,7 +1,3 @@
-using Microsoft.Extensions.Caching.Memory;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.DependencyInjection.Extensions;
-using ProductiveInbox.Core.Caching;
 using ProductiveInbox.Core.Modularity;
 
 namespace ProductiveInbox.Core.Caching;

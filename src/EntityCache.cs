@@ -1,5 +1,3 @@
-using ProductiveInbox.Core.Caching;
-
 namespace ProductiveInbox.Core.Caching;
 
 #pragma warning disable CS0618
