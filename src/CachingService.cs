@@ -70,9 +70,9 @@ public class CachingService : ICachingService
 
         return GetOrCreateAsync(
             key,
-            async cancel => await loader(id, cancel),
+            cancel => loader(id, cancel),
             resolved,
-            cancellationToken: cancellationToken)!;
+            cancellationToken: cancellationToken);
     }
 
     public async Task<IReadOnlyList<TEntity>> GetByIdsAsync<TEntity, TId>(

@@ -47,7 +47,7 @@ namespace ProductiveInbox.Core.Caching
             {
                 AbsoluteExpiration = options.AbsoluteExpiration.HasValue ? DateTimeOffset.UtcNow + options.AbsoluteExpiration.Value : null,
                 SlidingExpiration = options.SlidingExpiration,
-                Size = options.Size.HasValue ? options.Size.Value : null,
+                Size = options.Size,
                 Priority = MapPriority(options.Priority)
             };
 
