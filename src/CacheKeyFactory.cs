@@ -35,12 +35,12 @@ public static class CacheKeyFactory
 
             // Prefix properties keep reflection order and carry no name, so their values alone
             // lead the part.
-            var keyProperties = properties.Where(p => p.IsDefined(typeof(CacheKeyPrefixAttribute), true));
-            var normalKeyProperties = properties.Except(keyProperties);
+            var prefixProperties = properties.Where(p => p.IsDefined(typeof(CacheKeyPrefixAttribute), true));
+            var normalKeyProperties = properties.Except(prefixProperties);
 
             var keyPrefix = string.Join(
                 ":",
-                keyProperties
+                prefixProperties
                     .Select(p => p.GetValue(value)?.ToString() ?? "null"));
 
             if (!string.IsNullOrEmpty(keyPrefix))

@@ -2,9 +2,9 @@ namespace ProductiveInbox.Core.Caching;
 
 public static class CacheProfiles
 {
-    public const string Short  = "Short";
+    public const string Short = "Short";
     public const string Default = "Default";
-    public const string Long  = "Long";
+    public const string Long = "Long";
     public const string Static = "Static";
 
     /// <summary>
