@@ -200,11 +200,23 @@ public class CachingService : ICachingService
         return options.CacheEmptyCollections || !IsEmptyCollection(result);
     }
 
-    // Types such as HashSet<T> implement only the generic collection interfaces, so their Count
-    // is read through those; other results skip the lookup.
-    private static bool IsEmptyCollection(object result) =>
-        result is not string && (result is ICollection collection ? collection.Count == 0 : result is IEnumerable && result.GetType().GetInterfaces().Any(i =>
+    private static bool IsEmptyCollection(object result)
+    {
+        if (result is string)
+        {
+            return false;
+        }
+
+        if (result is ICollection collection)
+        {
+            return collection.Count == 0;
+        }
+
+        // Types such as HashSet<T> implement only the generic collection interfaces, so their Count
+        // is read through those; results that are not enumerable skip the lookup.
+        return result is IEnumerable && result.GetType().GetInterfaces().Any(i =>
             i.IsGenericType
             && (i.GetGenericTypeDefinition() == typeof(ICollection<>) || i.GetGenericTypeDefinition() == typeof(IReadOnlyCollection<>))
-            && i.GetProperty("Count")!.GetValue(result) is 0));
+            && i.GetProperty("Count")!.GetValue(result) is 0);
+    }
 }
